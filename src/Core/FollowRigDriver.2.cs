@@ -15,13 +15,8 @@ namespace HandsOverSkins.Core;
 /// <summary>
 /// Drives the follow rigs of the object it is attached to in LateUpdate.
 /// </summary>
-public class FollowRigDriver : MonoBehaviour
+public partial class FollowRigDriver : MonoBehaviour
 {
-    /// <summary>
-    /// The native-pointer constructor lets Il2CppInterop wrap a component instance that was created
-    /// on the IL2CPP side.
-    /// </summary>
-    public FollowRigDriver(System.IntPtr ptr) : base(ptr) { }
     /// <summary>
     /// LateUpdate runs after Update and animation, so the driven rigs act on the pose for this
     /// frame.

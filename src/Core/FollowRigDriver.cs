@@ -6,7 +6,7 @@ namespace HandsOverSkins.Core;
 /// Component placed on a follow rig's root object; FollowRigs keys the rig's state by
 /// this component's pointer.
 /// </summary>
-public class FollowRigDriver : MonoBehaviour
+public partial class FollowRigDriver : MonoBehaviour
 {
     /// <summary>
     /// Il2CppInterop creates the managed wrapper for an injected type through this pointer

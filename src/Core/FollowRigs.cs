@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using HandsOverSkins.API;
 using Jaws.Characters;
 using UnityEngine;
-using UnityEngine.Rendering;
 using Object = UnityEngine.Object;
 
 namespace HandsOverSkins.Core;

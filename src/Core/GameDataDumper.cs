@@ -1,7 +1,7 @@
 /*
  * Writes the game's skin, rig and shader data to three indented JSON files under the BepInEx root.
  * Each skin configuration of every character becomes one entry, listing its body-part renderers,
- * meshes, bones and materials. The first Game-type skin found for each character supplies that
+ * meshes, bones and materials. The first Default skin found for each character supplies that
  * character's rig, which is the full transform hierarchy of its prefab as slash-separated paths.
  * Shaders come from every loaded Shader object, and duplicate names are removed.
  */
@@ -34,11 +34,11 @@ internal static class GameDataDumper
         var skinsOut = new List<object>();
         var rigsOut = new Dictionary<string, object>();
 
-        // Every enum value except NONE is tried, and characters with no skin list in the provider
+        // Every enum value except None is tried, and characters with no skin list in the provider
         // are skipped.
         foreach (ECharacterType character in Enum.GetValues(typeof(ECharacterType)))
         {
-            if (character == ECharacterType.NONE) continue;
+            if (character == ECharacterType.None) continue;
             if (!provider._skins.TryGetValue(character, out var skins) || skins == null) continue;
 
             for (int s = 0; s < skins.Count; s++)
@@ -96,8 +96,8 @@ internal static class GameDataDumper
                     bodyParts = parts,
                 });
 
-                // One rig per character: from the first renderer of the Game skin.
-                if (cfg.skinType == ESkinType.Game && !rigsOut.ContainsKey(character.ToString()))
+                // One rig per character: from the first renderer of the Default skin.
+                if (cfg.skinType == ESkinType.Default && !rigsOut.ContainsKey(character.ToString()))
                 {
                     SkinnedMeshRenderer best = null;
                     foreach (var kv in cfg.bodyParts)

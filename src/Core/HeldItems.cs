@@ -129,6 +129,34 @@ internal static class HeldItems
             foreach (var p in ptrs) _rest.Remove(p);
     }
 
+    /// <summary>
+    /// Places each item of this skin that follows the skin's hand: it keeps, relative to its
+    /// bone's proxy, the pose it had relative to the game bone when attached.
+    /// </summary>
+    public static void Follow(string skinId, Transform[] game, Transform[] proxies, Quaternion[] offsets)
+    {
+        _attached.RemoveAll(a => a.T == null || a.T.WasCollected);
+        foreach (var a in _attached)
+        {
+            if (a.SkinId != skinId || a.G == null || a.G.WasCollected) continue;
+            if (a.Index < 0)
+            {
+                a.Index = FindProxy(a.G, game);
+                if (a.Index < 0) continue;
+                a.Bone = game[a.Index].Pointer;
+            }
+            // Another character's rig of the same skin: its bone at that index is not ours.
+            if (a.Index >= game.Length || game[a.Index] == null || game[a.Index].Pointer != a.Bone) continue;
+
+            var bone = game[a.Index];
+            var inv = Quaternion.Inverse(bone.rotation);
+            var relPos = inv * (a.G.TransformPoint(a.C) - bone.position);
+            var relRot = inv * (a.G.rotation * a.R);
+            var frame = proxies[a.Index].rotation * Quaternion.Inverse(offsets[a.Index]);
+            a.T.SetPositionAndRotation(proxies[a.Index].position + frame * relPos, frame * relRot);
+        }
+    }
+
     private static int FindProxy(Transform g, Transform[] game)
     {
         for (var t = g; t != null; t = t.parent)

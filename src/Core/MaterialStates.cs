@@ -127,7 +127,7 @@ internal static partial class MaterialStates
         {
             var skin = logic.CurrentSkin;
             if (skin == null) return set;
-            foreach (var part in new[] { ESkinBodyPart.HandLeft, ESkinBodyPart.HandRight })
+            foreach (var part in new[] { ESkinBodyPart.ArmL, ESkinBodyPart.ArmR })
             {
                 if (!skin.TryGetValue(part, out var list) || list == null) continue;
                 for (int i = 0; i < list.Count; i++) if (list[i] != null) set.Add(list[i].Pointer);
@@ -135,6 +135,46 @@ internal static partial class MaterialStates
         }
         catch { }
         return set;
+    }
+
+    /// <summary>
+    /// Puts each known material on the logic's body in its variant for the mode; a missing
+    /// variant keeps the alive material.
+    /// </summary>
+    private static void Apply(CharacterSkinLogic logic, Mode mode)
+    {
+        // With GhostOnlyWhenDead, a living character keeps its alive materials in ghost rounds.
+        if (mode is Mode.GhostFull or Mode.GhostHands && Plugin.Cfg.GhostOnlyWhenDead.Value
+            && !(_owners.TryGetValue(logic.Pointer, out var owner) && _deadVisuals.Contains(owner)))
+            mode = Mode.Alive;
+
+        var body = _bodies.TryGetValue(logic.Pointer, out var b) && b != null ? b : logic._root;
+        if (body == null) return;
+        var hands = mode == Mode.GhostHands ? HandRenderers(logic) : null;
+
+        foreach (var r in body.GetComponentsInChildren<SkinnedMeshRenderer>(true))
+        {
+            // Hidden renderers hold no materials and stay that way.
+            if (r == null || Patches.HiddenParts.IsHidden(r)) continue;
+            var target = hands != null && !hands.Contains(r.Pointer) ? Mode.Alive : mode;
+            var mats = r.sharedMaterials.ToArray();
+            bool changed = false;
+            for (int i = 0; i < mats.Length; i++)
+            {
+                var e = Find(mats[i]);
+                if (e == null) continue;
+                var want = target switch
+                {
+                    Mode.GhostFull or Mode.GhostHands => e.Ghost ?? e.Alive,
+                    Mode.Dead => e.Dead ?? e.Alive,
+                    _ => e.Alive,
+                };
+                if (want == mats[i]) continue;
+                mats[i] = want;
+                changed = true;
+            }
+            if (changed) r.sharedMaterials = mats;
+        }
     }
 
     public static void OnReplaceMaterials(CharacterVisualController cvc, EMaterialContentType type)

@@ -89,6 +89,20 @@ internal static class ShaderResolver
         }
     }
 
+    /// <summary>
+    /// Gives a material the game's shader of the wanted name (shaderName, else the name of its own
+    /// shader). While the game has none, the material waits for <see cref="RetryUnresolved"/>.
+    /// </summary>
+    public static void Bind(Material mat, string? shaderName)
+    {
+        if (mat == null) return;
+        string name = !string.IsNullOrEmpty(shaderName) ? shaderName : mat.shader != null ? mat.shader.name : null;
+        if (string.IsNullOrEmpty(name)) return;
+        Shader s = Get(name);
+        if (s != null) Swap(mat, s);
+        else if (!_unresolved.Exists(u => u.mat == mat)) _unresolved.Add((mat, name));
+    }
+
     private static void Swap(Material mat, Shader game) => mat.shader = game;
 
     /// <summary>The game's shaders, keyed by name, for diagnostic tools.</summary>

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using BepInEx.Core.Logging.Interpolation;
 using HandsOverSkins.API;
 using Il2CppInterop.Runtime;
 using Jaws.Characters;

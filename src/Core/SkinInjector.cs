@@ -180,7 +180,7 @@ internal static class SkinInjector
         try
         {
             // The base skin's own card first, falling back to the character portrait.
-            if (provider.TryGetSkin(character, ESkinType.Base_skin, out var baseSkin) && baseSkin != null)
+            if (provider.TryGetSkin(character, ESkinType.Default, out var baseSkin) && baseSkin != null)
                 return baseSkin.wardrobeCardSprite;
 
             if (provider.TryGetCharacter(character, out var config) && config != null) return config.wardrobeCardSprite;

@@ -123,7 +123,7 @@ internal static partial class Stumps
         if (_tracked.TryGetValue(logic.Pointer, out var track)) SkinAPI.TryGetSkin(track.type, out active);
 
         // True when the active skin brings its own hand meshes.
-        bool owns = active != null && (active.BodyParts.ContainsKey(ESkinBodyPart.L_Hand) || active.BodyParts.ContainsKey(ESkinBodyPart.R_Hand));
+        bool owns = active != null && (active.BodyParts.ContainsKey(ESkinBodyPart.ArmL) || active.BodyParts.ContainsKey(ESkinBodyPart.ArmR));
 
         // The _cutted side is located by its name, and only within the skin's own tree.
         SkinnedMeshRenderer? cutLeft = null, cutRight = null;
@@ -168,5 +168,32 @@ internal static partial class Stumps
 
         Side(cutLeft, ownedMeshes, owns, root);
         Side(cutRight, collapsedMeshes, owns, root);
+    }
+
+    /// <summary>
+    /// One side: while the game's cut mesh is on, the skin's stumps show and the cut mesh hides
+    /// (where the skin has stumps for the side or its own hands); otherwise the reverse.
+    /// </summary>
+    private static void Side(SkinnedMeshRenderer? cut, List<SkinnedMeshRenderer>? stumps, bool owns, Transform root)
+    {
+        bool isCut = cut != null && cut.enabled && cut.gameObject.activeInHierarchy;
+        if (!isCut)
+        {
+            if (stumps != null) foreach (var s in stumps) HiddenParts.HideRenderer(s);
+            if (cut != null) HiddenParts.ShowRenderer(cut);
+            return;
+        }
+
+        _gameStumpMat.TryGetValue(root.Pointer, out var gameMat);
+        if (stumps != null)
+            foreach (var s in stumps)
+            {
+                HiddenParts.ShowRenderer(s);
+                var mats = s.sharedMaterials;
+                // Injection renames a skin's materials to "HOS_<skin>_<name>", hence the suffix test.
+                if (gameMat != null && (mats.Length == 0 || mats[0] == null || mats[0].name.EndsWith(AutoMaterial, StringComparison.Ordinal)))
+                    s.sharedMaterials = new[] { gameMat };
+            }
+        if (stumps is { Count: > 0 } || owns) HiddenParts.HideRenderer(cut);
     }
 }

@@ -312,6 +312,8 @@ public class JobTests
         Assert.Equal(["Gloria_Stump"], Host.Materials(stump)); // HO_AutoStump takes the game's stump material
         Assert.Empty(Host.Materials(cut));
         Assert.Empty(Host.Materials(Host.Renderer(m, "StumpR(Clone)")));
+        Alive(m).CutHand(true);
+        Assert.EndsWith("_Skin", Host.Materials(Host.Renderer(m, "StumpR(Clone)"))[0]); // its own material back
 
         Alive(m).RestoreHands();
         Assert.Empty(Host.Materials(stump));
@@ -329,15 +331,23 @@ public class JobTests
         var coat = Host.Renderer(m, "Coat(Clone)");
         Assert.Equal("HOS_Hips", coat.bones[0].name);
 
+        var handProxy = rig.GetComponentsInChildren<Transform>().Single(t => t.name == "HOS_Hand.R");
+        try
+        {
+            // Without IK the skin's hand hangs lower than the game's; the cards stay in the skin's hand.
+            Plugin.Cfg.ArmIK.Value = false;
+            Host.Frames(1);
+            Assert.True(handProxy.position == new Vector3(0.2f, 0.85f, 0f));
+            Assert.True(bones["cards"].position == handProxy.position + new Vector3(0f, -0.08f, 0.03f));
+        }
+        finally { Plugin.Cfg.ArmIK.Value = true; }
+
         bones["root.x"].position = new Vector3(0f, 0.9f, 0.3f);
         var reach = new Vector3(0.3f, 1.3f, 0.35f);
         bones["hand.r"].position = reach;
         Host.Frames(1);
         Assert.True(rig.Find("HOS_Hips")!.position == new Vector3(0f, 0.9f, 0.3f));
-        Assert.True(Vector3.Distance(rig.GetComponentsInChildren<Transform>().Single(t => t.name == "HOS_Hand.R").position, reach) < 0.01f);
-        // The cards keep their pose relative to the skin's hand.
-        var handProxy = rig.GetComponentsInChildren<Transform>().Single(t => t.name == "HOS_Hand.R");
-        Assert.True(Vector3.Distance(bones["cards"].position, handProxy.position + new Vector3(0f, -0.08f, 0.03f)) < 0.01f);
+        Assert.True(Vector3.Distance(handProxy.position, reach) < 0.01f);
 
         // A live renderer the scan finds is bound to the proxies too.
         var extra = Object.Instantiate(Host.Skin("test-lisa-rig").BodyParts[ESkinBodyPart.Shirt][0], Alive(m)._root);

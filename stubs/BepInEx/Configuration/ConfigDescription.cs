@@ -17,13 +17,6 @@ public class ConfigDescription
 
 public abstract class AcceptableValueBase
 {
-    protected AcceptableValueBase(Type valueType)
-    {
-        ValueType = valueType;
-    }
-
-    public Type ValueType { get; }
-
     public abstract bool IsValid(object value);
 
     /// <summary>The comment line (without the leading <c># </c>) written above the setting.</summary>
@@ -32,12 +25,7 @@ public abstract class AcceptableValueBase
 
 public class AcceptableValueList<T> : AcceptableValueBase
 {
-    public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
-    {
-        if (acceptableValues == null || acceptableValues.Length == 0)
-            throw new ArgumentException("At least one acceptable value is needed.", nameof(acceptableValues));
-        AcceptableValues = acceptableValues;
-    }
+    public AcceptableValueList(params T[] acceptableValues) => AcceptableValues = acceptableValues;
 
     public T[] AcceptableValues { get; }
 

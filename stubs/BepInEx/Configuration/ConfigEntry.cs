@@ -19,8 +19,6 @@ public abstract class ConfigEntryBase
 
     public ConfigDescription Description { get; }
 
-    public abstract Type SettingType { get; }
-
     /// <summary>The value as written after <c>Key = </c>.</summary>
     internal abstract string ValueText { get; }
 }
@@ -37,8 +35,6 @@ public sealed class ConfigEntry<T> : ConfigEntryBase
     }
 
     public T DefaultValue { get; }
-
-    public override Type SettingType => typeof(T);
 
     /// <summary>Setting it rewrites the file; a value the AcceptableValueList rejects becomes the default.</summary>
     public T Value

@@ -29,19 +29,7 @@ public class ConfigFile
     /// <summary>Binds a setting: its value comes from the file, or is the default (then written to the file).</summary>
     public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description)
     {
-        CheckName(section, nameof(section), "]");
-        CheckName(key, nameof(key), "=");
-        if (_entries.TryGetValue((section, key), out var bound))
-            return bound as ConfigEntry<T>
-                ?? throw new ArgumentException($"[{section}] {key} is already bound as {bound.SettingType.Name}.");
-        if (!ConfigText.IsSupported(typeof(T)))
-            throw new ArgumentException($"Config values of type {typeof(T)} are not supported.");
-
-        description ??= new ConfigDescription("");
-        if (description.AcceptableValues is { } acceptable
-            && (acceptable.ValueType != typeof(T) || !acceptable.IsValid(defaultValue!)))
-            throw new ArgumentException($"[{section}] {key}: the default value must be one of the acceptable {typeof(T).Name} values.");
-
+        if (_entries.TryGetValue((section, key), out var bound)) return (ConfigEntry<T>)bound;
         var entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
         if (_unbound.Remove((section, key), out var text))
             entry.LoadText(text);
@@ -111,12 +99,5 @@ public class ConfigFile
         }
         if (!keys.Contains(key))
             keys.Add(key);
-    }
-
-    // Names that would not read back as the same section or key are refused up front.
-    private static void CheckName(string name, string paramName, string forbidden)
-    {
-        if (string.IsNullOrWhiteSpace(name) || name != name.Trim() || name.Contains(forbidden) || name.Contains('\n'))
-            throw new ArgumentException($"'{name}' cannot be used as a config {paramName}.", paramName);
     }
 }

@@ -6,8 +6,6 @@ namespace BepInEx.Configuration;
 
 internal static class ConfigText
 {
-    public static bool IsSupported(Type type) => type == typeof(bool) || type == typeof(float) || type == typeof(string);
-
     // Invariant culture so "0.02" means the same on every machine.
     public static string Format(object value) => value switch
     {

@@ -18,8 +18,6 @@ public class ManualLogSource
 
     public void LogDebug(object data) => Write("Debug", data);
 
-    public void LogMessage(object data) => Write("Message", data);
-
     // Console.Out is looked up on each call so tests can capture it with Console.SetOut.
     private void Write(string level, object data) => Console.Out.WriteLine($"[{level}:{SourceName}] {data}");
 }

@@ -15,10 +15,6 @@ public static class Chainloader
     /// </summary>
     public static List<BasePlugin> LoadPlugins(Assembly assembly)
     {
-        ArgumentNullException.ThrowIfNull(assembly);
-        if (!Paths.IsSet)
-            throw new InvalidOperationException("Call Paths.SetGameFolder(gameFolder) before loading plug-ins: their config files live under it.");
-
         var loaded = new List<BasePlugin>();
         foreach (var type in assembly.GetTypes())
         {

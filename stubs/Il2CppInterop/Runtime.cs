@@ -42,8 +42,6 @@ namespace Il2CppSystem
     public sealed class Type(System.Type managed)
     {
         public System.Type ManagedType { get; } = managed;
-        public string FullName => ManagedType.FullName ?? ManagedType.Name;
-        public override string ToString() => FullName;
     }
 }
 

@@ -23,7 +23,6 @@ public sealed class AssetBundleRequest
 {
     internal AssetBundleRequest(Object[] assets) => allAssets = new Il2CppReferenceArray<Object>(assets);
     public Il2CppReferenceArray<Object> allAssets { get; }
-    public Object? asset => allAssets.Length > 0 ? allAssets[0] : null;
     public bool isDone => true;
 }
 
@@ -49,12 +48,6 @@ public sealed class AssetBundle : Object
 
     public AssetBundleRequest LoadAllAssetsAsync(Il2CppSystem.Type type)
         => new(_assets.Select(a => a.asset).Where(type.ManagedType.IsInstanceOfType).ToArray());
-
-    public void Unload(bool unloadAllLoadedObjects)
-    {
-        if (unloadAllLoadedObjects) foreach (var (_, asset) in _assets) Destroy(asset);
-        Destroy(this);
-    }
 
     private static AssetBundle? Read(byte[] bytes, string name)
     {

@@ -19,7 +19,6 @@ public enum Key
 public sealed class KeyControl
 {
     public bool wasPressedThisFrame { get; internal set; }
-    public bool isPressed => wasPressedThisFrame;
 }
 
 public sealed class Keyboard

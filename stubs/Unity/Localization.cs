@@ -62,20 +62,13 @@ namespace UnityEngine.Localization.Tables
         public override readonly string ToString() => Key;
     }
 
-    public class LocalizationTable : ScriptableObject
-    {
-        public string TableCollectionName { get; internal set; } = "";
-        public LocaleIdentifier LocaleIdentifier { get; internal set; }
-    }
-
     public sealed class StringTableEntry
     {
-        internal StringTableEntry(string key, string value) { Key = key; Value = value; }
-        public string Key { get; }
+        internal StringTableEntry(string value) => Value = value;
         public string Value { get; set; }
     }
 
-    public sealed class StringTable : LocalizationTable
+    public sealed class StringTable : ScriptableObject
     {
         private readonly Dictionary<string, StringTableEntry> _entries = new(StringComparer.Ordinal);
 
@@ -83,7 +76,7 @@ namespace UnityEngine.Localization.Tables
 
         public StringTableEntry AddEntry(string key, string localized)
         {
-            var entry = new StringTableEntry(key, localized);
+            var entry = new StringTableEntry(localized);
             _entries[key] = entry;
             return entry;
         }
@@ -106,7 +99,7 @@ namespace UnityEngine.Localization.Settings
         /// <summary>The game's own tables, made when its content loads.</summary>
         public StringTable AddTable(string collection, string localeCode)
         {
-            var table = new StringTable { TableCollectionName = collection, LocaleIdentifier = new LocaleIdentifier(localeCode), name = $"{collection}_{localeCode}" };
+            var table = new StringTable { name = $"{collection}_{localeCode}" };
             _tables[(collection, localeCode)] = table;
             return table;
         }

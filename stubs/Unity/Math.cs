@@ -7,12 +7,10 @@ namespace UnityEngine;
 public static class Mathf
 {
     public const float PI = MathF.PI;
-    public const float Epsilon = float.Epsilon;
     public const float Deg2Rad = MathF.PI / 180f;
     public const float Rad2Deg = 180f / MathF.PI;
 
     public static float Abs(float f) => MathF.Abs(f);
-    public static int Abs(int i) => Math.Abs(i);
     public static float Min(float a, float b) => a < b ? a : b;
     public static int Min(int a, int b) => a < b ? a : b;
     public static float Max(float a, float b) => a > b ? a : b;
@@ -25,13 +23,6 @@ public static class Mathf
     public static float Sqrt(float f) => MathF.Sqrt(f);
     public static float Sin(float f) => MathF.Sin(f);
     public static float Cos(float f) => MathF.Cos(f);
-    public static float Acos(float f) => MathF.Acos(f);
-    public static float Atan2(float y, float x) => MathF.Atan2(y, x);
-    public static float Sign(float f) => f >= 0f ? 1f : -1f;
-    public static bool Approximately(float a, float b) =>
-        Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), Epsilon * 8f);
-    public static int RoundToInt(float f) => (int)MathF.Round(f);
-    public static int FloorToInt(float f) => (int)MathF.Floor(f);
 }
 
 public struct Vector2 : IEquatable<Vector2>
@@ -43,13 +34,6 @@ public struct Vector2 : IEquatable<Vector2>
 
     public static Vector2 zero => new(0f, 0f);
     public static Vector2 one => new(1f, 1f);
-
-    public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
-    public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-    public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
-    public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-    public static Vector2 operator *(float d, Vector2 a) => new(a.x * d, a.y * d);
-    public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
 
     public static bool operator ==(Vector2 a, Vector2 b)
     {
@@ -78,9 +62,7 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 up => new(0f, 1f, 0f);
     public static Vector3 down => new(0f, -1f, 0f);
     public static Vector3 right => new(1f, 0f, 0f);
-    public static Vector3 left => new(-1f, 0f, 0f);
     public static Vector3 forward => new(0f, 0f, 1f);
-    public static Vector3 back => new(0f, 0f, -1f);
 
     public float sqrMagnitude => x * x + y * y + z * z;
     public float magnitude => MathF.Sqrt(x * x + y * y + z * z);
@@ -110,14 +92,6 @@ public struct Vector3 : IEquatable<Vector3>
     }
 
     public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
-
-    public static float Angle(Vector3 from, Vector3 to)
-    {
-        float denom = MathF.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
-        if (denom < 1e-15f) return 0f;
-        float cos = Mathf.Clamp(Dot(from, to) / denom, -1f, 1f);
-        return MathF.Acos(cos) * Mathf.Rad2Deg;
-    }
 
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
@@ -156,17 +130,6 @@ public struct Quaternion : IEquatable<Quaternion>
         return m < 1e-12f ? identity : new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m);
     }
 
-    public Quaternion normalized => Normalize(this);
-
-    public static Quaternion AngleAxis(float angle, Vector3 axis)
-    {
-        Vector3 n = axis.normalized;
-        if (n == Vector3.zero) return identity;
-        float half = angle * Mathf.Deg2Rad * 0.5f;
-        float s = MathF.Sin(half);
-        return new Quaternion(n.x * s, n.y * s, n.z * s, MathF.Cos(half));
-    }
-
     // Unity order: Z first, then X, then Y  =>  q = qY * qX * qZ.
     public static Quaternion Euler(float x, float y, float z)
     {
@@ -178,45 +141,6 @@ public struct Quaternion : IEquatable<Quaternion>
     }
 
     public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
-
-    /// <summary>Degrees, each in 0..360, such that Euler(eulerAngles) reproduces this rotation.</summary>
-    public Vector3 eulerAngles
-    {
-        get
-        {
-            Quaternion q = Normalize(this);
-            // Rotation-matrix entries needed for R = Ry * Rx * Rz.
-            float m02 = 2f * (q.x * q.z + q.w * q.y);
-            float m22 = 1f - 2f * (q.x * q.x + q.y * q.y);
-            float m10 = 2f * (q.x * q.y + q.w * q.z);
-            float m11 = 1f - 2f * (q.x * q.x + q.z * q.z);
-            float m12 = 2f * (q.y * q.z - q.w * q.x);
-            float m00 = 1f - 2f * (q.y * q.y + q.z * q.z);
-            float m20 = 2f * (q.x * q.z - q.w * q.y);
-
-            float sx = Mathf.Clamp(-m12, -1f, 1f);
-            float ex = MathF.Asin(sx), ey, ez;
-            if (MathF.Abs(sx) < 0.999999f)
-            {
-                ey = MathF.Atan2(m02, m22);
-                ez = MathF.Atan2(m10, m11);
-            }
-            else
-            {
-                // Gimbal lock: fold all yaw/roll into Y.
-                ey = MathF.Atan2(-m20, m00);
-                ez = 0f;
-            }
-            return new Vector3(Wrap360(ex * Mathf.Rad2Deg), Wrap360(ey * Mathf.Rad2Deg), Wrap360(ez * Mathf.Rad2Deg));
-        }
-    }
-
-    private static float Wrap360(float deg)
-    {
-        deg %= 360f;
-        if (deg < 0f) deg += 360f;
-        return deg >= 360f ? 0f : deg;
-    }
 
     public static Quaternion Inverse(Quaternion q)
     {
@@ -308,9 +232,7 @@ public struct Color : IEquatable<Color>
     public Color(float r, float g, float b) : this(r, g, b, 1f) { }
 
     public static Color white => new(1f, 1f, 1f, 1f);
-    public static Color black => new(0f, 0f, 0f, 1f);
     public static Color clear => new(0f, 0f, 0f, 0f);
-    public static Color red => new(1f, 0f, 0f, 1f);
 
     public static Color Lerp(Color a, Color b, float t)
     {
@@ -347,7 +269,6 @@ public struct Color32
 
     public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
 
-    public override string ToString() => $"RGBA({r}, {g}, {b}, {a})";
 }
 
 public struct Rect
@@ -361,7 +282,4 @@ public struct Rect
     {
         this.x = x; this.y = y; this.width = width; this.height = height;
     }
-
-    public override string ToString() =>
-        string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
 }

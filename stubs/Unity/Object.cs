@@ -51,8 +51,6 @@ public class Object : Il2CppObjectBase
         obj.OnDestroy();
     }
 
-    public static void DestroyImmediate(Object obj) => Destroy(obj);
-
     public static void DontDestroyOnLoad(Object target) { }
 
     internal virtual void OnDestroy()
@@ -64,8 +62,6 @@ public class Object : Il2CppObjectBase
     public static T Instantiate<T>(T original) where T : Object => (T)CloneOf(original, null);
 
     public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)CloneOf(original, parent);
-
-    public static Object Instantiate(Object original) => CloneOf(original, null);
 
     private static Object CloneOf(Object original, Transform? parent)
     {

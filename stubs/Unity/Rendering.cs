@@ -64,16 +64,7 @@ public sealed class Material : Object
     public void SetTextureOffset(string name, Vector2 value) => _offsets[name] = value;
     public Color GetColor(string name) => _colors.TryGetValue(name, out var v) ? v : Color.white;
     public void SetColor(string name, Color value) => _colors[name] = value;
-    public float GetFloat(string name) => _floats.GetValueOrDefault(name);
     public void SetFloat(string name, float value) => _floats[name] = value;
-
-    public Texture? mainTexture
-    {
-        get => GetTexture("_BaseMap") ?? GetTexture("_MainTex");
-        set => SetTexture("_MainTex", value);
-    }
-
-    public Color color { get => GetColor("_BaseColor"); set => SetColor("_BaseColor", value); }
 }
 
 public class Texture : Object
@@ -93,11 +84,8 @@ public sealed class Texture2D : Texture
     {
         this.width = width;
         this.height = height;
-        format = textureFormat;
         _pixels = new Color32[width * height];
     }
-
-    public TextureFormat format { get; }
 
     public void SetPixels32(Color32[] colors)
     {
@@ -106,22 +94,15 @@ public sealed class Texture2D : Texture
         _pixels = (Color32[])colors.Clone();
     }
 
-    public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
-
-    public Color GetPixel(int x, int y) => _pixels[y * width + x];
-
     public void Apply() { }
 }
 
 public sealed class Sprite : Object
 {
     public Texture2D texture { get; private set; } = null!;
-    public Rect rect { get; private set; }
-    public Vector2 pivot { get; private set; }
-    public float pixelsPerUnit { get; private set; }
 
     public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
-        => new() { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
+        => new() { texture = texture };
 }
 
 public sealed class TextAsset : Object

@@ -15,10 +15,8 @@ public static class Resources
 public static class Time
 {
     public static float realtimeSinceStartup { get; internal set; }
-    public static float time { get; internal set; }
     public static float deltaTime { get; internal set; } = 1f / 60f;
     public static float timeScale { get; set; } = 1f;
-    public static int frameCount { get; internal set; }
 }
 
 public static class PlayerLoop
@@ -27,9 +25,7 @@ public static class PlayerLoop
     public static void RunFrame(float deltaTime = 1f / 60f)
     {
         Time.deltaTime = deltaTime * Time.timeScale;
-        Time.time += Time.deltaTime;
         Time.realtimeSinceStartup += deltaTime;
-        Time.frameCount++;
         InputSystem.Keyboard.current.BeginFrame();
         Send("Update");
         Send("LateUpdate");

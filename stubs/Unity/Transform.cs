@@ -36,8 +36,6 @@ public class Transform : Component
 
     public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
-    public void SetAsFirstSibling() => SetSiblingIndex(0);
-
     public void SetParent(Transform? p) => SetParent(p, true);
 
     public void SetParent(Transform? p, bool worldPositionStays)
@@ -73,12 +71,8 @@ public class Transform : Component
         set => _localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
     }
 
-    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-    public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => _localRotation = Quaternion.Euler(value); }
-
     public Vector3 up => rotation * Vector3.up;
     public Vector3 right => rotation * Vector3.right;
-    public Vector3 forward => rotation * Vector3.forward;
 
     public void SetPositionAndRotation(Vector3 worldPosition, Quaternion worldRotation)
     {
@@ -94,10 +88,6 @@ public class Transform : Component
         var s = lossyScale;
         return new Vector3(Div(v.x, s.x), Div(v.y, s.y), Div(v.z, s.z));
     }
-
-    public Vector3 TransformDirection(Vector3 local) => rotation * local;
-
-    public Vector3 InverseTransformDirection(Vector3 world) => Quaternion.Inverse(rotation) * world;
 
     /// <summary>A child by name, or a descendant by a slash path of names.</summary>
     public Transform? Find(string path)

@@ -219,11 +219,14 @@ public class JobTests
         Host.PlayerData.SkinType = ESkinType.Default;
         var m = Host.Play(ECharacterType.Livia);
         Alive(m).CutHand(false);
-        Host.Chat.IsChatMode = true;
-        Keyboard.current.Press(Key.F7);
-        Host.Frames(1);
-        Assert.Equal(ESkinType.Default, Alive(m).CurrentSkinType);
-        Host.Chat.IsChatMode = false;
+        try
+        {
+            Host.Chat.IsChatMode = true;
+            Keyboard.current.Press(Key.F7);
+            Host.Frames(1);
+            Assert.Equal(ESkinType.Default, Alive(m).CurrentSkinType);
+        }
+        finally { Host.Chat.IsChatMode = false; }
 
         Keyboard.current.Press(Key.F7);
         Host.Frames(1);

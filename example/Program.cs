@@ -55,7 +55,7 @@ while ((line = Console.ReadLine()) != null)
     {
         if (!Run(words, line)) Console.WriteLine(Usage);
     }
-    catch (Exception e) when (e is FormatException or ArgumentException or IndexOutOfRangeException or ArgumentOutOfRangeException)
+    catch (Exception e) when (e is FormatException or ArgumentException or IndexOutOfRangeException or KeyNotFoundException)
     {
         Console.WriteLine(Usage);
     }
@@ -66,6 +66,8 @@ return 0;
 bool Run(string[] w, string line)
 {
     CharacterManager? local = players.GetValueOrDefault(1UL);
+    // The in-match calls need a match.
+    if (local == null && w[0] is "show" or "cut" or "restore" or "head" or "body" or "ghost" or "dead" or "move") return false;
     switch (w[0])
     {
         case "level": playerData.Level = int.Parse(w[1]); break;

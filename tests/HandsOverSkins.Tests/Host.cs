@@ -58,6 +58,14 @@ internal static class Host
         for (int i = 0; i < n; i++) PlayerLoop.RunFrame();
     }
 
+    /// <summary>A match: the local player (client 1) wearing a skin, and another player.</summary>
+    public static CharacterManager Play(ECharacterType character, ESkinType wearing, ESkinType? other = null, ECharacterType otherCharacter = ECharacterType.Garp)
+    {
+        PlayerData.Character = character;
+        PlayerData.SkinType = wearing;
+        return Play(character, other, otherCharacter);
+    }
+
     /// <summary>A match: the local player (client 1) and, optionally, another one.</summary>
     public static CharacterManager Play(ECharacterType character, ESkinType? other = null, ECharacterType otherCharacter = ECharacterType.Garp)
     {

@@ -138,9 +138,7 @@ public class JobTests
     [Fact]
     public void J06_WearingACustomSkin_HidesDefaults_MatchesLayer_OffsetsHeldItems_AndFallsBack()
     {
-        Host.PlayerData.Character = ECharacterType.Gloria;
-        Host.PlayerData.SkinType = Type("test-gloria-coat");
-        var m = Host.Play(ECharacterType.Gloria);
+        var m = Host.Play(ECharacterType.Gloria, Type("test-gloria-coat"));
         Assert.Empty(Host.Materials(Host.Renderer(m, "Gloria_outfit"))); // replaced
         Assert.Empty(Host.Materials(Host.Renderer(m, "Gloria_hair")));   // hidden part
         Assert.Empty(Host.Materials(Host.Renderer(m, "Gloria_hand_l")));
@@ -215,9 +213,7 @@ public class JobTests
     [Fact]
     public void J09_LiveChange_StepsTheSkinOnBothBodies_NotWhileChatting_KeepingCutHands()
     {
-        Host.PlayerData.Character = ECharacterType.Livia;
-        Host.PlayerData.SkinType = ESkinType.Default;
-        var m = Host.Play(ECharacterType.Livia);
+        var m = Host.Play(ECharacterType.Livia, ESkinType.Default);
         Alive(m).CutHand(false);
         try
         {
@@ -249,9 +245,7 @@ public class JobTests
             prefix: new HarmonyMethod(typeof(ChatSpy), nameof(ChatSpy.Prefix)) { priority = Priority.First });
         try
         {
-            Host.PlayerData.Character = ECharacterType.Livia;
-            Host.PlayerData.SkinType = ESkinType.Default;
-            var m = Host.Play(ECharacterType.Livia, ESkinType.Default, ECharacterType.Gloria);
+            var m = Host.Play(ECharacterType.Livia, ESkinType.Default, ESkinType.Default, ECharacterType.Gloria);
             Keyboard.current.Press(Key.F7);
             Host.Frames(1);
             Assert.Contains($"HOSKIN 1 {(int)Alive(m).CurrentSkinType}", seen);
@@ -274,9 +268,7 @@ public class JobTests
     [Fact]
     public void J11_GhostAndDeadMaterials_FromTemplatesOrShipped_OnlyWhenDeadByDefault()
     {
-        Host.PlayerData.Character = ECharacterType.Gloria;
-        Host.PlayerData.SkinType = Type("test-gloria-coat");
-        var m = Host.Play(ECharacterType.Gloria);
+        var m = Host.Play(ECharacterType.Gloria, Type("test-gloria-coat"));
         var coat = Host.Renderer(m, "Coat(Clone)");
         var hand = Host.Renderer(m, "HandL(Clone)");
         var visual = m.characterVisualController;
@@ -304,9 +296,7 @@ public class JobTests
     [Fact]
     public void J12_Stumps_ShowOnACutHand_HideTheGameCutMesh_AndGoBackOnRestore()
     {
-        Host.PlayerData.Character = ECharacterType.Gloria;
-        Host.PlayerData.SkinType = Type("test-gloria-coat");
-        var m = Host.Play(ECharacterType.Gloria);
+        var m = Host.Play(ECharacterType.Gloria, Type("test-gloria-coat"));
         var stump = Host.Renderer(m, "StumpL(Clone)");
         var cut = Host.Renderer(m, "Gloria_hand_L_cutted");
         Assert.Empty(Host.Materials(stump));
@@ -326,9 +316,7 @@ public class JobTests
     [Fact]
     public void J13_FollowRig_BuiltBoundAndDrivenFromTheGameBones_WithArmIkAndHeldItems()
     {
-        Host.PlayerData.Character = ECharacterType.Lisa;
-        Host.PlayerData.SkinType = Type("test-lisa-rig");
-        var m = Host.Play(ECharacterType.Lisa);
+        var m = Host.Play(ECharacterType.Lisa, Type("test-lisa-rig"));
         var bones = Alive(m)._rigBones;
         var rig = bones["root"].Find("HOS_FollowRig_test-lisa-rig")!;
         var coat = Host.Renderer(m, "Coat(Clone)");
@@ -378,9 +366,7 @@ public class JobTests
 
         var late = new Shader("Jaws/LateSkin");
         Host.Frames(150);
-        Host.PlayerData.Character = ECharacterType.Gloria;
-        Host.PlayerData.SkinType = coat.SkinType;
-        Host.Play(ECharacterType.Gloria);
+        Host.Play(ECharacterType.Gloria, coat.SkinType);
         Assert.Same(late, skin.shader);
     }
 

@@ -161,7 +161,7 @@ public class RulesLive
     {
         using var scope = new RulesScope();
         scope.Wear(Lucas, ESkinType.Default);
-        Host.Play(Lucas, ESkinType.Default);
+        Host.Play(Lucas, other: ESkinType.Default);
         var logics = UnityEngine.Object.FindObjectsByType(Il2CppType.Of<CharacterManager>(), FindObjectsSortMode.None)
             .Select(o => o.Cast<CharacterManager>().characterVisualController)
             .SelectMany(v => new[] { v._aliveSkinLogic, v._deathSkinLogic }).ToList();

@@ -194,12 +194,10 @@ namespace Jaws.Gameplay.Character.Visual
                 return;
             }
             if (!table.TryGetValue(contentType, out var pairs)) return;
-            var map = new Dictionary<Material, Material>();
-            foreach (var p in pairs) if (p?.from != null && p.to != null) map.TryAdd(p.from, p.to);
             var renderers = contentType == EMaterialContentType.Hands
                 ? HandRenderers(_aliveSkinLogic)
                 : aliveObject.GetComponentsInChildren<SkinnedMeshRenderer>(true);
-            Swap(renderers, map);
+            Swap(renderers, Forward(pairs));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -208,9 +206,14 @@ namespace Jaws.Gameplay.Character.Visual
             deadObject.SetActive(true);
             aliveObject.SetActive(false);
             if (!_config.deathMaterials.TryGetValue(EMaterialContentType.Body, out var pairs)) return;
+            Swap(deadObject.GetComponentsInChildren<SkinnedMeshRenderer>(true), Forward(pairs));
+        }
+
+        private static Dictionary<Material, Material> Forward(IEnumerable<MaterialPair> pairs)
+        {
             var map = new Dictionary<Material, Material>();
             foreach (var p in pairs) if (p?.from != null && p.to != null) map.TryAdd(p.from, p.to);
-            Swap(deadObject.GetComponentsInChildren<SkinnedMeshRenderer>(true), map);
+            return map;
         }
 
         private static SkinnedMeshRenderer[] HandRenderers(CharacterSkinLogic logic)

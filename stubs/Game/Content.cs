@@ -82,7 +82,7 @@ public static class GameContent
                 AddRenderer(asset, $"{c}_{look}_outfit", Mat(c, skin.ToString()), 1800);
                 AddRenderer(asset, $"{c}_{look}_hair", Mat(c, skin + "Hair"), 700);
             }
-            MarkAsset(asset);
+            AssetBundle.MarkAsset(asset);
             _assets[c] = asset;
         }
     }
@@ -216,10 +216,5 @@ public static class GameContent
             part(ESkinBodyPart.ArmR, "hand_r");
         }
         return config;
-    }
-
-    private static void MarkAsset(Transform t)
-    {
-        foreach (var c in t.GetComponentsInChildren<Component>(true)) { c.IsAsset = true; c.gameObject.IsAsset = true; }
     }
 }

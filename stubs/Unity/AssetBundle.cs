@@ -150,7 +150,8 @@ public sealed class AssetBundle : Object
         return mat;
     }
 
-    private static void MarkAsset(Transform t)
+    /// <summary>Marks a hierarchy as assets: not scene objects.</summary>
+    internal static void MarkAsset(Transform t)
     {
         t.gameObject.IsAsset = true;
         foreach (var c in t.gameObject.Components) c.IsAsset = true;

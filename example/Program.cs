@@ -90,7 +90,7 @@ bool Run(string[] w, string line)
             break;
         case "close": wardrobeView.Close(); break;
         case "play":
-            gameplayUi.HandleToLobbyClicked();
+            if (players.Count > 0) gameplayUi.HandleToLobbyClicked();
             players.Clear();
             var other = GameContent.Characters.First(c => c != playerData.Character);
             players[1] = CharacterManager.Spawn(provider, playerData, playerData.Character, 1, true, ESkinType.Default, Vector3.zero);

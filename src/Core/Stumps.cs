@@ -195,5 +195,6 @@ internal static partial class Stumps
                     s.sharedMaterials = new[] { gameMat };
             }
         if (stumps is { Count: > 0 } || owns) HiddenParts.HideRenderer(cut);
+        else HiddenParts.ShowRenderer(cut);  // an earlier skin may have hidden it
     }
 }

@@ -102,6 +102,13 @@ public class RulesRendering
         Assert.Equal((true, false), Stumps.CutSides(logic));  // both markers count as left only
         both.gameObject.SetActive(false);
         Assert.Equal((false, false), Stumps.CutSides(logic));
+
+        // Cut under a stump skin, then a game skin: the game's cut mesh shows again.
+        scope.Wear(ECharacterType.Gloria, Host.Skin("test-gloria-coat").SkinType);
+        var g = Host.Play(ECharacterType.Gloria);
+        g.characterVisualController._aliveSkinLogic.CutHand(false);
+        g.characterVisualController._aliveSkinLogic.TrySetSkin(ESkinType.Default);
+        Assert.Equal(["Gloria_Stump"], Host.Materials(Host.Renderer(g, "Gloria_hand_L_cutted")));
     }
 
     [Theory]

@@ -120,6 +120,9 @@ internal static class SkinBundleLoader
         {
             Plugin.Logger.LogWarning(
                 $"{Path.GetFileName(path)} contains no skin manifest. Build it with the HANDS OVER Skin SDK.");
+            // No skin lives in it, so it is not kept open.
+            _bundles.Remove(bundle);
+            bundle.Unload(true);
             return registered;
         }
 

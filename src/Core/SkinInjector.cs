@@ -13,10 +13,11 @@ namespace HandsOverSkins.Core;
 internal static class SkinInjector
 {
     /// <summary>
-    /// Native pointers of providers already handled. A pointer is added before the work starts, so
-    /// an injection that throws is not retried for that instance.
+    /// Providers already handled, by native pointer. A provider is added before the work starts, so
+    /// an injection that throws is not retried for that instance. A collected one no longer
+    /// counts, since a new provider can get its address.
     /// </summary>
-    private static readonly HashSet<nint> _injected = new();
+    private static readonly Dictionary<nint, CharactersProvider> _injected = new();
     private static readonly List<CharactersProvider> _providers = new();
     private static bool _dumped;
 
@@ -37,7 +38,8 @@ internal static class SkinInjector
     public static void EnsureInjected(CharactersProvider? provider)
     {
         if (provider == null || provider.Pointer == IntPtr.Zero) return;
-        if (!_injected.Add(provider.Pointer)) return; // already injected into this instance
+        if (_injected.TryGetValue(provider.Pointer, out var seen) && !seen.WasCollected) return; // already injected into this instance
+        _injected[provider.Pointer] = provider;
 
         try
         {

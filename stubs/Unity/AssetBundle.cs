@@ -49,6 +49,13 @@ public sealed class AssetBundle : Object
     public AssetBundleRequest LoadAllAssetsAsync(Il2CppSystem.Type type)
         => new(_assets.Select(a => a.asset).Where(type.ManagedType.IsInstanceOfType).ToArray());
 
+    public void Unload(bool unloadAllLoadedObjects)
+    {
+        if (unloadAllLoadedObjects) foreach (var (_, asset) in _assets) Destroy(asset);
+        _assets.Clear();
+        Destroy(this);
+    }
+
     private static AssetBundle? Read(byte[] bytes, string name)
     {
         ZipArchive zip;

@@ -41,7 +41,7 @@ public sealed class CustomSkin
 
     /// <summary>
     /// Stump meshes of the skin, keyed by the mesh's pointer (<c>Mesh.Pointer</c>); the value
-    /// marks the collapsed ones.
+    /// is true for the right side.
     /// </summary>
     public readonly Dictionary<nint, bool> StumpMeshes = new();
 

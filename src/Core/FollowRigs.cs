@@ -427,7 +427,7 @@ internal static class FollowRigs
     {
         var jb = st.Skin.FollowRig.Jiggle;
         if (jb == null || jb.Count == 0) return;
-        var list = new List<(int bone, Vector3 tip, float lag, float damping, float gravity)>();
+        var list = new List<(int bone, Vector3 tip, float stiffness, float damping, float gravity)>();
         foreach (var j in jb)
         {
             if (j?.Bones == null) continue;
@@ -446,7 +446,7 @@ internal static class FollowRigs
         var sim = new JiggleSim();
         var data = st.Skin.FollowRig.Bones;
         // The jiggle rest rotation is the authored local rotation R.
-        foreach (var e in list) sim.Add(st.Proxies[e.bone], Q(data[e.bone].R), e.tip, e.lag, e.damping, e.gravity);
+        foreach (var e in list) sim.Add(st.Proxies[e.bone], Q(data[e.bone].R), e.tip, e.stiffness, e.damping, e.gravity);
         st.Jiggle = sim;
         Plugin.Logger.LogInfo($"{st.Skin}: {sim.Count} jiggle bone(s).");
     }
@@ -459,8 +459,8 @@ internal static class FollowRigs
         // shift moves nothing.
         if (st.Hips < 0) return;
         int n = data.Count;
-        var cachedAbs = new Vector3[n];
-        var cachedRot = new Quaternion[n];
+        var absPos = new Vector3[n];
+        var absRot = new Quaternion[n];
         var topLevel = new List<int>();
         for (int i = 0; i < n; i++)
         {
@@ -471,29 +471,29 @@ internal static class FollowRigs
             {
                 // Accumulates the rest pose in rig-root space. This works only because a parent's
                 // index is lower than its child's.
-                cachedAbs[i] = cachedAbs[d.Parent] + cachedRot[d.Parent] * p;
-                cachedRot[i] = cachedRot[d.Parent] * r;
+                absPos[i] = absPos[d.Parent] + absRot[d.Parent] * p;
+                absRot[i] = absRot[d.Parent] * r;
             }
             else
             {
-                cachedAbs[i] = p;
-                cachedRot[i] = r;
+                absPos[i] = p;
+                absRot[i] = r;
                 topLevel.Add(i);
             }
         }
-        var hipsAbs = cachedAbs[st.Hips];
+        var hipsAbs = absPos[st.Hips];
         // Drive sets proxy = game * offset, so at rest the game hips' rotation is hipsRot *
         // inverse(offset); inv maps rig-root space into that frame. With identity offset and hips
         // rotation, AnchorPos is just the rest position minus the hips position.
-        var inv = Quaternion.Inverse(cachedRot[st.Hips] * Quaternion.Inverse(st.Offsets[st.Hips]));
+        var inv = Quaternion.Inverse(absRot[st.Hips] * Quaternion.Inverse(st.Offsets[st.Hips]));
         st.TopLevel = topLevel.ToArray();
         st.AnchorPos = new Vector3[topLevel.Count];
         st.AnchorRot = new Quaternion[topLevel.Count];
         for (int k = 0; k < topLevel.Count; k++)
         {
             int i = topLevel[k];
-            st.AnchorPos[k] = inv * (cachedAbs[i] - hipsAbs);
-            st.AnchorRot[k] = inv * cachedRot[i];
+            st.AnchorPos[k] = inv * (absPos[i] - hipsAbs);
+            st.AnchorRot[k] = inv * absRot[i];
         }
     }
 
@@ -605,8 +605,8 @@ internal static class FollowRigs
             // n is perpendicular to both the thigh line and the root's up. pen is the hand's
             // signed distance from the chest along n.
             var up = st.GameRoot.up;
-            var neck = st.GameThighR.position - st.GameThighL.position;
-            var n = Vector3.Cross(neck, up);
+            var thighs = st.GameThighR.position - st.GameThighL.position;
+            var n = Vector3.Cross(thighs, up);
             // Zero when the thighs coincide or line up with up.
             if (n.sqrMagnitude > 1e-8f)
             {

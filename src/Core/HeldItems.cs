@@ -34,10 +34,10 @@ internal static class HeldItems
 
     private sealed class Attached
     {
-        public Transform T;         // the item
-        public Transform G;         // its parent when attached
-        public Vector3 C;           // local position when attached
-        public Quaternion R;        // local rotation when attached
+        public Transform Item;
+        public Transform Parent;    // its parent when attached
+        public Vector3 LocalPos;    // local position when attached
+        public Quaternion LocalRot; // local rotation when attached
         public string SkinId;       // the skin that attached it
         public nint Logic;          // the skin instance that attached it
         public nint Bone;
@@ -109,7 +109,7 @@ internal static class HeldItems
                 // An attachment is recorded only when the skin's follow rig has bones and the item
                 // has a parent.
                 if (entry.FollowSkinHand && skin.FollowRig != null && skin.FollowRig.Bones.Count > 0 && tf.parent != null)
-                    _attached.Add(new Attached { T = tf, G = tf.parent, C = tf.localPosition, R = tf.localRotation, SkinId = skin.Id, Logic = logic.Pointer });
+                    _attached.Add(new Attached { Item = tf, Parent = tf.parent, LocalPos = tf.localPosition, LocalRot = tf.localRotation, SkinId = skin.Id, Logic = logic.Pointer });
             }
 
             // When nothing moved, no entry is stored, and RestoreFor has already removed the
@@ -135,13 +135,13 @@ internal static class HeldItems
     /// </summary>
     public static void Follow(string skinId, Transform[] game, Transform[] proxies, Quaternion[] offsets)
     {
-        _attached.RemoveAll(a => a.T == null || a.T.WasCollected);
+        _attached.RemoveAll(a => a.Item == null || a.Item.WasCollected);
         foreach (var a in _attached)
         {
-            if (a.SkinId != skinId || a.G == null || a.G.WasCollected) continue;
+            if (a.SkinId != skinId || a.Parent == null || a.Parent.WasCollected) continue;
             if (a.Index < 0)
             {
-                a.Index = FindProxy(a.G, game);
+                a.Index = FindProxy(a.Parent, game);
                 if (a.Index < 0) continue;
                 a.Bone = game[a.Index].Pointer;
             }
@@ -150,10 +150,10 @@ internal static class HeldItems
 
             var bone = game[a.Index];
             var inv = Quaternion.Inverse(bone.rotation);
-            var relPos = inv * (a.G.TransformPoint(a.C) - bone.position);
-            var relRot = inv * (a.G.rotation * a.R);
+            var relPos = inv * (a.Parent.TransformPoint(a.LocalPos) - bone.position);
+            var relRot = inv * (a.Parent.rotation * a.LocalRot);
             var frame = proxies[a.Index].rotation * Quaternion.Inverse(offsets[a.Index]);
-            a.T.SetPositionAndRotation(proxies[a.Index].position + frame * relPos, frame * relRot);
+            a.Item.SetPositionAndRotation(proxies[a.Index].position + frame * relPos, frame * relRot);
         }
     }
 
@@ -168,7 +168,7 @@ internal static class HeldItems
     private static void RestoreFor(CharacterSkinLogic logic)
     {
         // This also prunes attachments whose item transform is null or has been collected.
-        _attached.RemoveAll(a => a.Logic == logic.Pointer || (a.T == null || a.T.WasCollected));
+        _attached.RemoveAll(a => a.Logic == logic.Pointer || (a.Item == null || a.Item.WasCollected));
         if (!_byLogic.Remove(logic.Pointer, out var ptrs)) return;
         foreach (var p in ptrs)
         {

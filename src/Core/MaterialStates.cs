@@ -33,14 +33,14 @@ internal static partial class MaterialStates
     /// Maps each skin logic's pointer to its current non-alive mode, keeping the logic so
     /// ReapplyAll can reach it.
     /// </summary>
-    private static readonly Dictionary<nint, (CharacterSkinLogic, Mode)> _modes = new();
+    private static readonly Dictionary<nint, (CharacterSkinLogic logic, Mode mode)> _modes = new();
     private static readonly Dictionary<nint, nint> _owners = new();
     private static readonly HashSet<nint> _deadVisuals = new();
     private static readonly Dictionary<nint, Transform> _bodies = new();
     /// <summary>
     /// Per-logic ghost flags as (body, hands); a logic with both false has no entry.
     /// </summary>
-    private static readonly Dictionary<nint, (bool, bool)> _ghost = new();
+    private static readonly Dictionary<nint, (bool body, bool hands)> _ghost = new();
 
     public static void SetDead(CharacterVisualController cvc, bool dead)
     {
@@ -87,12 +87,12 @@ internal static partial class MaterialStates
     }
 
     public static Mode Get(CharacterSkinLogic logic) =>
-        logic != null && _modes.TryGetValue(logic.Pointer, out var t) ? t.Item2 : Mode.Alive;
+        logic != null && _modes.TryGetValue(logic.Pointer, out var t) ? t.mode : Mode.Alive;
 
     public static void Reapply(CharacterSkinLogic logic)
     {
         if (logic == null || !_modes.TryGetValue(logic.Pointer, out var t)) return;
-        Apply(logic, t.Item2);
+        Apply(logic, t.mode);
     }
 
     public static void ReapplyAll()
@@ -103,10 +103,10 @@ internal static partial class MaterialStates
         List<nint> dead = null;
         foreach (var kv in _modes)
         {
-            var logic = kv.Value.Item1;
+            var logic = kv.Value.logic;
             if (logic == null || logic.WasCollected || logic._root == null)
                 (dead ??= new List<nint>()).Add(kv.Key);
-            else Apply(logic, kv.Value.Item2);
+            else Apply(logic, kv.Value.mode);
         }
         if (dead != null) foreach (var k in dead) _modes.Remove(k);
     }
@@ -191,8 +191,8 @@ internal static partial class MaterialStates
         _ghost.TryGetValue(logic.Pointer, out var g);
         // Body and Hands each set only their own flag and keep the other; any other content type
         // clears both.
-        if (type == EMaterialContentType.Body) { body = true; hands = g.Item2; }
-        else if (type == EMaterialContentType.Hands) { body = g.Item1; hands = true; }
+        if (type == EMaterialContentType.Body) { body = true; hands = g.hands; }
+        else if (type == EMaterialContentType.Hands) { body = g.body; hands = true; }
         else { body = false; hands = false; }
         if (!body && !hands) _ghost.Remove(logic.Pointer); else _ghost[logic.Pointer] = (body, hands);
 

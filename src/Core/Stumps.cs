@@ -17,7 +17,7 @@ internal static partial class Stumps
     /// Keyed by the native pointer, with the skin type last applied. Entries are dropped in
     /// UpdateAll once their root is collected or access throws.
     /// </summary>
-    private static readonly Dictionary<nint, (CharacterSkinLogic skin, ESkinType type)> _tracked = new();
+    private static readonly Dictionary<nint, (CharacterSkinLogic logic, ESkinType type)> _tracked = new();
     /// <summary>
     /// The game's stump material per mesh root pointer. A later find for the same root overwrites
     /// it.
@@ -94,9 +94,9 @@ internal static partial class Stumps
         {
             try
             {
-                var root = kv.Value.skin._root;
+                var root = kv.Value.logic._root;
                 if (root == null || root.WasCollected) { (dead ??= new()).Add(kv.Key); continue; }
-                Update(kv.Value.skin);
+                Update(kv.Value.logic);
             }
             catch { (dead ??= new()).Add(kv.Key); }
         }
@@ -127,19 +127,19 @@ internal static partial class Stumps
 
         // The _cutted side is located by its name, and only within the skin's own tree.
         SkinnedMeshRenderer? cutLeft = null, cutRight = null;
-        List<SkinnedMeshRenderer>? ownedMeshes = null, collapsedMeshes = null;
+        List<SkinnedMeshRenderer>? leftStumps = null, rightStumps = null;
 
         foreach (var smr in root.GetComponentsInChildren<SkinnedMeshRenderer>(true))
         {
             if (smr == null) continue;
 
             var mesh = smr.sharedMesh;
-            // Meshes listed in StumpMeshes are sorted by their flag and skip the name check, even
+            // Meshes listed in StumpMeshes are sorted by their side and skip the name check, even
             // when named _cutted.
-            if (active != null && mesh != null && active.StumpMeshes.TryGetValue(mesh.Pointer, out var collapsed))
+            if (active != null && mesh != null && active.StumpMeshes.TryGetValue(mesh.Pointer, out var isRight))
             {
-                if (collapsed) (collapsedMeshes ??= new()).Add(smr);
-                else (ownedMeshes ??= new()).Add(smr);
+                if (isRight) (rightStumps ??= new()).Add(smr);
+                else (leftStumps ??= new()).Add(smr);
                 continue;
             }
 
@@ -166,8 +166,8 @@ internal static partial class Stumps
             if (mats.Length > 0 && mats[0] != null) { _gameStumpMat[root.Pointer] = mats[0]; break; }
         }
 
-        Side(cutLeft, ownedMeshes, owns, root);
-        Side(cutRight, collapsedMeshes, owns, root);
+        Side(cutLeft, leftStumps, owns, root);
+        Side(cutRight, rightStumps, owns, root);
     }
 
     /// <summary>

@@ -132,14 +132,14 @@ internal static class HiddenParts
             var root = Stumps.MeshRoot(logic._root);
             if (root != null)
             {
-                var custom_meshes = CustomMeshes();
+                var customMeshes = CustomMeshes();
                 // true includes inactive children.
                 foreach (var r in root.GetComponentsInChildren<SkinnedMeshRenderer>(true))
                 {
                     if (r == null || hidden.Contains(r)) continue;
                     var mesh = r.sharedMesh;
                     // Meshes used by any mod skin are skipped, whatever their name.
-                    if (mesh != null && custom_meshes.Contains(mesh.Pointer)) continue;
+                    if (mesh != null && customMeshes.Contains(mesh.Pointer)) continue;
                     var p = PartByName(r.name);
                     if (p == null || !parts.Contains(p.Value)) continue;
                     Hide(r);

@@ -265,7 +265,7 @@ namespace HandsOverSkins.Core
                         c = Color.Lerp(f, fc, fillCov);
                         c.a *= cov;
                     }
-                    px[y * S + x] = (Color32)c;
+                    px[y * S + x] = c;
                 }
 
             tex.SetPixels32(px);

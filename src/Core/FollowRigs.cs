@@ -533,7 +533,6 @@ internal static class FollowRigs
     /// <summary>Drives the rig that belongs to the given driver component.</summary>
     public static void Drive(nint driver)
     {
-
         // Unknown drivers are ignored.
         if (_byDriver.TryGetValue(driver, out var st)) Drive(st);
     }
@@ -544,49 +543,43 @@ internal static class FollowRigs
     /// </summary>
     private static void Drive(State st)
     {
+        var p = st.Proxies;
+
+        if (st.Hips >= 0 && st.Game[st.Hips] != null)
         {
-            var p = st.Proxies;
-
-            if (st.Hips >= 0 && st.Game[st.Hips] != null)
-            {
-                var g = st.Game[st.Hips];
-                var o = g.position; var rot = g.rotation;
-                // Top-level proxies are placed from the game's hips at their rest offsets.
-                for (int k = 0; k < st.TopLevel.Length; k++)
-                {
-                    var ti = st.TopLevel[k];
-                    var t = p[ti];
-                    t.SetPositionAndRotation(o + rot * st.AnchorPos[k], rot * st.AnchorRot[k]);
-                }
-            }
-            // Index order sets parents before children, so a later parent write never changes a
-            // child's world rotation. Followed bones other than the hips get their position from
-            // their parent chain.
-            for (int i = 0; i < p.Length; i++)
-            {
-                var g = st.Game[i];
-                if (g == null) continue;
-                // Followed bones take the game bone's rotation times the bind offset.
-                p[i].rotation = g.rotation * st.Offsets[i];
-                if (i == st.Hips)
-                    // The hips also take the game bone's position.
-                    p[i].position = g.position;
-            }
-
-            // The hang amount doubles as the IK weight, so the higher the hands rise, the stronger
-            // the arm IK.
-            var hang = Plugin.Cfg.HangingHandAnchor.Value ? HangFromHands(st) : 0f;
-            if (Plugin.Cfg.ArmIK.Value)
-            {
-                ArmIK(st, st.UpperL, st.LowerL, st.HandL, hang);
-                ArmIK(st, st.UpperR, st.LowerR, st.HandR, hang);
-            }
-
-            // Jiggle runs after IK so it starts from the final parent poses.
-            if (st.Jiggle != null && Plugin.Cfg.Jiggle.Value) st.Jiggle.Update(Time.deltaTime);
-
-            HeldItems.Follow(st.Skin.Id, st.Game, p, st.Offsets);
+            var g = st.Game[st.Hips];
+            var o = g.position; var rot = g.rotation;
+            // Top-level proxies are placed from the game's hips at their rest offsets.
+            for (int k = 0; k < st.TopLevel.Length; k++)
+                p[st.TopLevel[k]].SetPositionAndRotation(o + rot * st.AnchorPos[k], rot * st.AnchorRot[k]);
         }
+        // Index order sets parents before children, so a later parent write never changes a
+        // child's world rotation. Followed bones other than the hips get their position from
+        // their parent chain.
+        for (int i = 0; i < p.Length; i++)
+        {
+            var g = st.Game[i];
+            if (g == null) continue;
+            // Followed bones take the game bone's rotation times the bind offset.
+            p[i].rotation = g.rotation * st.Offsets[i];
+            if (i == st.Hips)
+                // The hips also take the game bone's position.
+                p[i].position = g.position;
+        }
+
+        // The hang amount doubles as the IK weight, so the higher the hands rise, the stronger
+        // the arm IK.
+        var hang = Plugin.Cfg.HangingHandAnchor.Value ? HangFromHands(st) : 0f;
+        if (Plugin.Cfg.ArmIK.Value)
+        {
+            ArmIK(st, st.UpperL, st.LowerL, st.HandL, hang);
+            ArmIK(st, st.UpperR, st.LowerR, st.HandR, hang);
+        }
+
+        // Jiggle runs after IK so it starts from the final parent poses.
+        if (st.Jiggle != null && Plugin.Cfg.Jiggle.Value) st.Jiggle.Update(Time.deltaTime);
+
+        HeldItems.Follow(st.Skin.Id, st.Game, p, st.Offsets);
     }
 
     /// <summary>Pulls a proxy arm toward the game's hand, weighted by the hang amount or by
@@ -619,8 +612,7 @@ internal static class FollowRigs
         }
         // A near-zero weight leaves the arm untouched.
         if (w <= 1e-3f) return;
-        var proxies = st.Proxies;
-        SolveTwoBone(proxies[upper], proxies[lower], proxies[hand], h.position, w);
+        SolveTwoBone(st.Proxies[upper], st.Proxies[lower], st.Proxies[hand], h.position, w);
     }
 
     /// <summary>Aim a two bone chain's hand at target from wherever it is.</summary>

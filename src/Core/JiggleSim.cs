@@ -17,10 +17,7 @@ namespace HandsOverSkins.Core;
 /// </summary>
 internal sealed class JiggleSim
 {
-    /// <summary>
-    /// This is 1/60 of a second.
-    /// </summary>
-    const float Step = 0.0166666675f;
+    const float Step = 1f / 60f;
     const int MaxSteps = 4;
 
     sealed class Bone
@@ -87,8 +84,7 @@ internal sealed class JiggleSim
             // Rest orientation under the parent's current rotation.
             var basis = (parent != null ? parent.rotation : Quaternion.identity) * b.RestLocal;
             var p = t.position;
-            var offS = Vector3.Scale(b.Tip, t.lossyScale);
-            var off = basis * offS;
+            var off = basis * Vector3.Scale(b.Tip, t.lossyScale);
             float len = off.magnitude;
             if (len < 1e-6f) continue;
 

@@ -136,10 +136,9 @@ internal static class LiveSkins
         // Nothing happens when the character has no usable skins.
         if (pool.Count == 0) return;
 
-        ESkinType current;
         // With no noted skin, current stays at the enum default, which usually misses the pool and
         // gives idx -1.
-        _current.TryGetValue(logic.Pointer, out current);
+        _current.TryGetValue(logic.Pointer, out ESkinType current);
         int idx = pool.IndexOf(current);
         ESkinType next;
         if (random)

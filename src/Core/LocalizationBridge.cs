@@ -97,14 +97,11 @@ internal static class LocalizationBridge
         // Entries are written once per locale unless forced.
         if (!force && locale == _filledForLocale) return;
 
-        Locale selected;
-        TableReference reference;
-        StringTable table;
         try
         {
-            selected = LocalizationSettings.SelectedLocale;
-            reference = (TableReference)Plugin.Cfg.LocalizationTable.Value;
-            table = (StringTable)LocalizationSettings.StringDatabase.GetTable(reference, selected);
+            Locale selected = LocalizationSettings.SelectedLocale;
+            TableReference reference = Plugin.Cfg.LocalizationTable.Value;
+            StringTable table = LocalizationSettings.StringDatabase.GetTable(reference, selected);
 
             if (table == null)
             {

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace HandsOverSkins.Core;
 
-internal static partial class MaterialStates
+internal static class MaterialStates
 {
     /// <summary>
     /// Alive is the default: it is never stored in _modes, so Get returns it for any logic without

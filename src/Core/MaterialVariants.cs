@@ -79,10 +79,10 @@ internal static class MaterialVariants
         }
     }
 
-    private static System.Collections.Generic.List<(Material, string)> CollectMaterials(API.CustomSkin skin)
+    private static List<(Material, string)> CollectMaterials(API.CustomSkin skin)
     {
         var seen = new HashSet<nint>();
-        var list = new System.Collections.Generic.List<(Material, string)>();
+        var list = new List<(Material, string)>();
         foreach (var arr in skin.BodyParts.Values)
             foreach (var smr in arr)
             {

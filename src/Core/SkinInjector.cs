@@ -121,7 +121,7 @@ internal static class SkinInjector
                 if (existing.skinType != skin.SkinType) { kept.Add(existing); continue; }
                 // The skin's own config is already present, so the list is left as it is and not
                 // re-sorted.
-                if (existing.Pointer == skin.Config.Pointer) { return true; }
+                if (existing.Pointer == skin.Config.Pointer) return true;
                 Plugin.Logger.LogWarning($"{skin}: replacing an existing config with the same skin number.");
             }
 

@@ -11,7 +11,7 @@ namespace HandsOverSkins.Core;
 /// <remarks>
 /// Only renderers under the skin's own root are touched.
 /// </remarks>
-internal static partial class Stumps
+internal static class Stumps
 {
     /// <summary>
     /// Keyed by the native pointer, with the skin type last applied. Entries are dropped in

@@ -58,7 +58,7 @@ namespace HandsOverSkins.Patches
                     targetSkin = RandomSkins.Resolve(targetSkin);
                     __state = targetSkin;
                 }
-                if ((int)targetSkin < 1000) return;
+                if ((int)targetSkin < SkinAPI.FirstSkinNumber) return;
 
                 // Fall back to Default when the custom skin isn't installed here.
                 if (!provider.TryGetSkin(__instance._characterType, targetSkin, out var cfg) || cfg == null)

@@ -28,7 +28,7 @@ public class JobTests
     private static CharacterSkinLogic Dead(Jaws.Gameplay.Character.CharacterManager m) => m.characterVisualController._deathSkinLogic;
 
     [Fact]
-    public void J01_Start_WritesConfig_AddsRuntime_RegistersDriver_PatchesAndQueuesBundles()
+    public void Start_WritesConfig_AddsRuntime_RegistersDriver_PatchesAndQueuesBundles()
     {
         Assert.Contains("HandsOverSkins 1.1.0 loaded. 5 skin bundle(s) queued.", Host.Log);
         var cfg = File.ReadAllText(Path.Combine(Paths.ConfigPath, Plugin.Guid + ".cfg"));
@@ -42,7 +42,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J02_Bundles_BecomeSkins_AndBrokenInputIsReportedAndSkipped()
+    public void Bundles_BecomeSkins_AndBrokenInputIsReportedAndSkipped()
     {
         var coat = Host.Skin("test-gloria-coat");
         Assert.Equal(ECharacterType.Gloria, coat.Character);
@@ -69,7 +69,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J03_Injection_AddsAConfigPerSkinSortedByOrder_AndInjectsLateSkins()
+    public void Injection_AddsAConfigPerSkinSortedByOrder_AndInjectsLateSkins()
     {
         var list = Host.Provider.GetSkins(ECharacterType.Gloria);
         var coat = list.Single(c => c.skinType == Type("test-gloria-coat"));
@@ -83,7 +83,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J04_Wardrobe_DescriptionNamesAndPortrait_GuardedAndRewrittenOnLocaleChange()
+    public void Wardrobe_DescriptionNamesAndPortrait_GuardedAndRewrittenOnLocaleChange()
     {
         var coat = Host.Skin("test-gloria-coat");
         Host.PlayerData.Character = ECharacterType.Gloria;
@@ -116,7 +116,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J05_Unlocking_KeepsRequiredLevel_UnlockCustomSkinsAndTheRandomCard()
+    public void Unlocking_KeepsRequiredLevel_UnlockCustomSkinsAndTheRandomCard()
     {
         var configs = Host.Provider.GetSkins(ECharacterType.Ben);
         var locked = configs.Single(c => c.skinType == Type("test-ben-locked"));
@@ -136,7 +136,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J06_WearingACustomSkin_HidesDefaults_MatchesLayer_OffsetsHeldItems_AndFallsBack()
+    public void WearingACustomSkin_HidesDefaults_MatchesLayer_OffsetsHeldItems_AndFallsBack()
     {
         var m = Host.Play(ECharacterType.Gloria, Type("test-gloria-coat"));
         Assert.Empty(Host.Materials(Host.Renderer(m, "Gloria_outfit"))); // replaced
@@ -157,7 +157,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J07_RandomCard_ResolvesFromThePool_RerollsOnSelectAndAfterEachMatch()
+    public void RandomCard_ResolvesFromThePool_RerollsOnSelectAndAfterEachMatch()
     {
         var random = Host.Provider.GetSkins(ECharacterType.Livia).Single(c => RandomSkins.IsRandom(c.skinType));
         var level = Host.PlayerData.Level;
@@ -181,7 +181,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J08_Favorites_StarToggledSavedAndSortedFirst()
+    public void Favorites_StarToggledSavedAndSortedFirst()
     {
         var b = Type("test-livia-b");
         Host.PlayerData.Character = ECharacterType.Livia;
@@ -211,7 +211,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J09_LiveChange_StepsTheSkinOnBothBodies_NotWhileChatting_KeepingCutHands()
+    public void LiveChange_StepsTheSkinOnBothBodies_NotWhileChatting_KeepingCutHands()
     {
         var m = Host.Play(ECharacterType.Livia, ESkinType.Default);
         Alive(m).CutHand(false);
@@ -236,7 +236,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J10_LiveSync_SendsAChatLine_AppliesReceivedOnes_AndHidesThem()
+    public void LiveSync_SendsAChatLine_AppliesReceivedOnes_AndHidesThem()
     {
         var seen = new List<string>();
         var harmony = new Harmony("tests.chat-spy");
@@ -266,7 +266,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J11_GhostAndDeadMaterials_FromTemplatesOrShipped_OnlyWhenDeadByDefault()
+    public void GhostAndDeadMaterials_FromTemplatesOrShipped_OnlyWhenDeadByDefault()
     {
         var m = Host.Play(ECharacterType.Gloria, Type("test-gloria-coat"));
         var coat = Host.Renderer(m, "Coat(Clone)");
@@ -294,7 +294,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J12_Stumps_ShowOnACutHand_HideTheGameCutMesh_AndGoBackOnRestore()
+    public void Stumps_ShowOnACutHand_HideTheGameCutMesh_AndGoBackOnRestore()
     {
         var m = Host.Play(ECharacterType.Gloria, Type("test-gloria-coat"));
         var stump = Host.Renderer(m, "StumpL(Clone)");
@@ -314,7 +314,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J13_FollowRig_BuiltBoundAndDrivenFromTheGameBones_WithArmIkAndHeldItems()
+    public void FollowRig_BuiltBoundAndDrivenFromTheGameBones_WithArmIkAndHeldItems()
     {
         var m = Host.Play(ECharacterType.Lisa, Type("test-lisa-rig"));
         var bones = Alive(m)._rigBones;
@@ -347,7 +347,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J14_DumpGameData_WritesSkinsRigsAndShaders()
+    public void DumpGameData_WritesSkinsRigsAndShaders()
     {
         var dir = Path.Combine(Paths.BepInExRootPath, "HandsOverSkins_Dump");
         Assert.Contains("test-gloria-coat", File.ReadAllText(Path.Combine(dir, "skins.json")));
@@ -356,7 +356,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J15_Shaders_BundleMaterialsTakeTheGameShader_LateOnesRetried()
+    public void Shaders_BundleMaterialsTakeTheGameShader_LateOnesRetried()
     {
         var coat = Host.Skin("test-gloria-coat");
         var cloth = coat.BodyParts[ESkinBodyPart.Shirt][0].sharedMaterials[0];
@@ -373,7 +373,7 @@ public class JobTests
     private static Shader? GameShader(string name) => ShaderResolver.Get(name);
 
     [Fact]
-    public void J16_Api_RegistersFindsAndListsSkins_AndTellsWhenInjected()
+    public void Api_RegistersFindsAndListsSkins_AndTellsWhenInjected()
     {
         var skin = new CustomSkin { Id = "test-api-lucas", DisplayName = "Api", Character = ECharacterType.Lucas };
         Assert.True(SkinAPI.RegisterSkin(skin));

@@ -73,7 +73,7 @@ public class RulesSkins
     [Fact]
     public void LoaderTriesABundleOnceAndKeepsTheManifestsThatBuild()
     {
-        // The harness's own broken bundles and manifests (J02) cover the other refusals.
+        // The harness's own broken bundles and manifests (Bundles_BecomeSkins_...) cover the other refusals.
         using var scope = new RulesScope();
         var mixed = RulesScope.Zip("mixed.hoskin", ("Model.prefab", Host.Prefab),
             ("throws.json", Host.Manifest("rules-throws", "Ben", """ "followRig": { "bones": [ {} ], "renderers": [ null ] } """)),
